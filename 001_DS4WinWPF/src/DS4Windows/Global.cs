@@ -12,7 +12,6 @@ using System.Text.Json.Serialization;
 using System.Windows;
 using DS4Windows.InputDevices;
 using Microsoft.Win32;
-using Ookii.Dialogs.Wpf;
 
 namespace DS4Windows;
 

@@ -1,14 +1,7 @@
 using System.IO.Pipes;
-using System.Management;
 using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Text.Json;
-using Microsoft.Win32.TaskScheduler;
-using static WindowsDeviceInterop;
-using NAudio.CoreAudioApi;
-using TerminalVelocity.BasicInputs;
-using TerminalVelocity.Vibration;
-using static TerminalVelocity.BasicInputs.XInputInterop;
 
 namespace DS4Windows;
 
