@@ -84,7 +84,7 @@ internal sealed class NexusGithubUpdates
             var expectedDownload = Repository + "/releases/download/" + tag + "/" + AssetName;
             var digest = GetString(asset, "digest");
             if (GetString(asset, "browser_download_url") != expectedDownload || !Regex.IsMatch(digest, "^sha256:[a-fA-F0-9]{64}$")) continue;
-            if (!asset.TryGetProperty("size", out var sizeElement) || !sizeElement.TryGetInt64(out var size) ||
+            if (!asset.TryGetProperty("size", out var sizeElement) || sizeElement.ValueKind != JsonValueKind.Number || !sizeElement.TryGetInt64(out var size) ||
                 size <= 0 || size > MaximumPackageBytes)
                 continue;
             // On equal versions the earlier entry in the list is kept.
