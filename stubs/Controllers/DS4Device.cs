@@ -8,7 +8,7 @@ internal enum ConnectionType
     Bluetooth
 }
 
-internal class DS4Device
+public class DS4Device
 {
     internal delegate void ReportHandler<TEventArgs>(DS4Device sender, TEventArgs args);
 

@@ -1,7 +1,7 @@
 // Stands in for a physical DualSense or DualSense Edge (see DS4Device.cs).
 namespace DS4Windows.InputDevices;
 
-internal class DualSenseDevice : DS4Device
+public class DualSenseDevice : DS4Device
 {
     internal enum DeviceSubType
     {

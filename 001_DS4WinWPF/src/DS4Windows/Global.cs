@@ -42,3 +42,37 @@ internal static class NexusReleaseTrust
         }
     }
 }
+
+/// <summary>
+/// Application-wide settings and the per-slot state the controller service fills when it loads a
+/// slot's profile. Load and Save keep the slot profile names, the auto-profile choice and the main
+/// window's size in one settings file under appdatapath.
+/// </summary>
+internal static class Global
+{
+    internal const int MAX_DS4_CONTROLLER_COUNT = 8;
+    internal static string appdatapath = NexusIdentity.ConfigDirectory;
+    internal static string SettingsPath => Path.Combine(appdatapath, "Settings.xml");
+    internal static string[] ProfilePath = new string[MAX_DS4_CONTROLLER_COUNT];
+    internal static bool AutoProfileRevertDefaultProfile = true;
+    internal static double FormWidth, FormHeight;
+    internal static bool[] EnableOutputDataToDS4 = new bool[MAX_DS4_CONTROLLER_COUNT];
+    internal static LightbarSettingInfo[] LightbarSettingsInfo = Enumerable.Range(0, MAX_DS4_CONTROLLER_COUNT).Select(_ => new LightbarSettingInfo()).ToArray();
+    internal static BackingStore store = new();
+}
+
+internal enum LightbarMode { DS4Win, Passthru }
+
+internal sealed class LightbarSettingInfo
+{
+    internal LightbarMode mode = LightbarMode.DS4Win;
+}
+
+/// <summary>
+/// Per-slot feedback settings, as loaded from each slot's profile.
+/// </summary>
+internal sealed class BackingStore
+{
+    internal AudioHapticsProfileSettings[] audioHapticsSettings = Enumerable.Range(0, Global.MAX_DS4_CONTROLLER_COUNT).Select(_ => new AudioHapticsProfileSettings()).ToArray();
+    internal TriggerLabProfileSettings[] triggerLabSettings = Enumerable.Range(0, Global.MAX_DS4_CONTROLLER_COUNT).Select(_ => new TriggerLabProfileSettings()).ToArray();
+}
