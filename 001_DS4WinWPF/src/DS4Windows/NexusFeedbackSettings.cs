@@ -87,8 +87,8 @@ public enum TriggerLabMode
 
 /// <summary>
 /// One adaptive-trigger effect. Positions are percent of trigger travel: Feedback resists from
-/// StartPercent, Weapon resists from StartPercent and breaks at WallPercent, Vibration vibrates at
-/// FrequencyHz from StartPercent.
+/// StartPercent, Weapon resists from StartPercent and breaks at WallPercent, Vibration vibrates from
+/// StartPercent.
 /// </summary>
 public sealed class TriggerLabEffectSettings
 {
@@ -96,7 +96,6 @@ public sealed class TriggerLabEffectSettings
     public int StartPercent { get; set; }
     public int ForcePercent { get; set; }
     public int WallPercent { get; set; } = 100;
-    public int FrequencyHz { get; set; }
 
     public TriggerLabEffectSettings Clone() => (TriggerLabEffectSettings)MemberwiseClone();
 }
@@ -130,7 +129,7 @@ internal static class TriggerLabPresetCatalog
             // Light resistance from early in the travel.
             "soft-resistance" => new() { Mode = TriggerLabMode.Feedback, StartPercent = 10, ForcePercent = 25, WallPercent = 100 },
             // A gentle low-frequency rumble felt through the trigger.
-            "road-texture" => new() { Mode = TriggerLabMode.Vibration, StartPercent = 0, ForcePercent = 35, WallPercent = 100, FrequencyHz = 20 },
+            "road-texture" => new() { Mode = TriggerLabMode.Vibration, StartPercent = 0, ForcePercent = 35, WallPercent = 100 },
             // A short resistance that breaks early, like a hair trigger.
             "hair-trigger" => new() { Mode = TriggerLabMode.Weapon, StartPercent = 5, ForcePercent = 60, WallPercent = 20 },
             _ => null
