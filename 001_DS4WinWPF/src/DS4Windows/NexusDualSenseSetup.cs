@@ -63,7 +63,7 @@ namespace DS4Windows
         /// Empty namespaces keep xmlns attributes off the fragment, and the root takes the given
         /// name instead of the type name.
         /// </summary>
-        private static void Replace<T>(XElement root, string name, T value)
+        internal static void Replace<T>(XElement root, string name, T value)
         { var s = new XmlSerializer(typeof(T), new XmlRootAttribute(name)); using var writer = new StringWriter(); var ns = new XmlSerializerNamespaces(); ns.Add("", ""); s.Serialize(writer, value, ns); root.Elements(name).Remove(); root.Add(XElement.Parse(writer.ToString())); }
     }
 }
