@@ -52,7 +52,7 @@ public class DualSenseDevice : DS4Device
         $"Trigger effects requested{(TriggerPreviewActive ? " (local test)" : "")}: left {Describe(LeftTriggerEffect)}; right {Describe(RightTriggerEffect)}";
 
     private static string Describe(TriggerLabEffectSettings e) =>
-        $"{e.Mode} start {e.StartPercent}% force {e.ForcePercent}% wall {e.WallPercent}% {e.FrequencyHz} Hz";
+        $"{e.Mode} start {e.StartPercent}% force {e.ForcePercent}% wall {e.WallPercent}%";
 
     internal IDisposable PreviewLightbar(DS4Color color)
     {
