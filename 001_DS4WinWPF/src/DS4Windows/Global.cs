@@ -9,6 +9,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using System.Xml.Linq;
 using System.Windows;
 using DS4Windows.InputDevices;
 using Microsoft.Win32;
@@ -59,6 +60,52 @@ internal static class Global
     internal static bool[] EnableOutputDataToDS4 = new bool[MAX_DS4_CONTROLLER_COUNT];
     internal static LightbarSettingInfo[] LightbarSettingsInfo = Enumerable.Range(0, MAX_DS4_CONTROLLER_COUNT).Select(_ => new LightbarSettingInfo()).ToArray();
     internal static BackingStore store = new();
+
+    /// <summary>
+    /// Reads the settings file. A missing or unreadable file returns false and leaves the current
+    /// values; an element the file lacks keeps its value too.
+    /// </summary>
+    internal static bool Load()
+    {
+        if (!File.Exists(SettingsPath)) return false;
+        try
+        {
+            var root = NexusGameProfileStore.ReadXml(SettingsPath).Root!;
+            for (int i = 0; i < MAX_DS4_CONTROLLER_COUNT; i++)
+                if (root.Element("Controller" + (i + 1)) is { } profile) ProfilePath[i] = profile.Value;
+            if (root.Element("AutoProfileRevertDefaultProfile") is { } revert) AutoProfileRevertDefaultProfile = (bool)revert;
+            if (root.Element("FormWidth") is { } width) FormWidth = (double)width;
+            if (root.Element("FormHeight") is { } height) FormHeight = (double)height;
+            return true;
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException or System.Xml.XmlException or FormatException)
+        {
+            AppLogger.LogToGui("Settings could not be read: " + e.Message, true);
+            return false;
+        }
+    }
+
+    /// <summary>
+    /// Writes the settings file through a temp file, so a failed save leaves the old file whole.
+    /// </summary>
+    internal static bool Save()
+    {
+        try
+        {
+            var root = new XElement("Settings");
+            for (int i = 0; i < MAX_DS4_CONTROLLER_COUNT; i++) root.Add(new XElement("Controller" + (i + 1), ProfilePath[i] ?? ""));
+            root.Add(new XElement("AutoProfileRevertDefaultProfile", AutoProfileRevertDefaultProfile),
+                new XElement("FormWidth", FormWidth), new XElement("FormHeight", FormHeight));
+            Directory.CreateDirectory(appdatapath);
+            NexusMaintenance.SaveAtomic(new XDocument(root), SettingsPath);
+            return true;
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+        {
+            AppLogger.LogToGui("Settings could not be saved: " + e.Message, true);
+            return false;
+        }
+    }
 }
 
 internal enum LightbarMode { DS4Win, Passthru }
