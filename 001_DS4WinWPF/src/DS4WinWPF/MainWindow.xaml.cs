@@ -77,7 +77,7 @@ namespace DS4WinWPF
             {
                 var device = App.rootHub.DS4Controllers[i];
                 ((TextBlock)((ListBoxItem)slots.Items[i]).Content).Text =
-                    $"Controller {i + 1} · {(device is null ? "No controller" : $"{device.DisplayName} · {device.ConnectionType}")} · Profile: {Global.ProfilePath[i] ?? "none"}";
+                    $"Controller {i + 1} · {(device is null ? "No controller" : $"{device.DisplayName} · {device.ConnectionType}")} · Profile: {(string.IsNullOrEmpty(Global.ProfilePath[i]) ? "none" : Global.ProfilePath[i])}";
             }
         }
 
@@ -237,8 +237,9 @@ namespace DS4WinWPF
                 return;
             }
 
-            Global.FormWidth = ActualWidth;
-            Global.FormHeight = ActualHeight;
+            // RestoreBounds is the normal size, also while minimized or maximized.
+            Global.FormWidth = RestoreBounds.Width;
+            Global.FormHeight = RestoreBounds.Height;
             Global.Save();
             App.rootHub.Stop();
             base.OnClosing(e);
