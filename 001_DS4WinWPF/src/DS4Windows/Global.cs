@@ -54,7 +54,10 @@ internal static class Global
     internal const int MAX_DS4_CONTROLLER_COUNT = 8;
     internal static string appdatapath = NexusIdentity.ConfigDirectory;
     internal static string SettingsPath => Path.Combine(appdatapath, "Settings.xml");
-    internal static string[] ProfilePath = new string[MAX_DS4_CONTROLLER_COUNT];
+    /// <summary>
+    /// Each slot starts on the default profile that the first run writes (Profiles/Default.xml).
+    /// </summary>
+    internal static string[] ProfilePath = Enumerable.Repeat("Default", MAX_DS4_CONTROLLER_COUNT).ToArray();
     internal static bool AutoProfileRevertDefaultProfile = true;
     internal static double FormWidth, FormHeight;
     internal static bool[] EnableOutputDataToDS4 = new bool[MAX_DS4_CONTROLLER_COUNT];
