@@ -43,8 +43,6 @@ public class DS4Device
 
     internal long NexusInputReports { get; private set; }
 
-    internal int GyroCalibrationResets { get; private set; }
-
     /// <summary>
     /// The last rumble request: heavy (left, slow) and light (right, fast) motor strength.
     /// </summary>
@@ -92,7 +90,10 @@ public class DS4Device
         return true;
     }
 
-    internal void ResetContinuousGyroCalibration() => GyroCalibrationResets++;
+    /// <summary>
+    /// No gyro here to recalibrate: the request has nothing to act on.
+    /// </summary>
+    internal void ResetContinuousGyroCalibration() { }
 
     internal void RequestRumble(byte heavy, byte light)
     {

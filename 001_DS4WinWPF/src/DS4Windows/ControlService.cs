@@ -46,8 +46,17 @@ internal sealed class ControlService
         for (int i = 0; i < found.Length && i < CURRENT_DS4_CONTROLLER_LIMIT; i++) DS4Controllers[i] = found[i];
         running = true;
         ProfileEntity.Saved += ProfileSaved;
-        for (int i = 0; i < CURRENT_DS4_CONTROLLER_LIMIT; i++)
-            if (DS4Controllers[i] != null) LoadProfile(i);
+        // A profile that fails to load stops the service again, so it never stays half-started.
+        try
+        {
+            for (int i = 0; i < CURRENT_DS4_CONTROLLER_LIMIT; i++)
+                if (DS4Controllers[i] != null) LoadProfile(i);
+        }
+        catch
+        {
+            Stop();
+            throw;
+        }
         return true;
     }
 

@@ -17,8 +17,6 @@ internal enum VidPidFeatureSet
 internal enum ControllerRuntimeLaneState
 {
     Off,
-    Starting,
-    Active,
     Unavailable
 }
 
