@@ -13,6 +13,8 @@ public class HidNinjaTests : IDisposable
         + @"HID\VID_046D&PID_C52B&MI_00;HID_DEVICE_SYSTEM_KEYBOARD";
     private const string StickLine = @"\\?\hid#vid_044f&pid_b10a#6&5&0&0000#{4d1e55b2-f16f-11cf-88cb-001111000030}"
         + @"|HID\VID_044F&PID_B10A\6&5&0&0000|HID-compliant joystick|04|044F|B10A|HID\VID_044F&PID_B10A";
+    private const string OtherPadLine = @"\\?\hid#vid_0f0d&pid_00c1#6&6&0&0000#{4d1e55b2-f16f-11cf-88cb-001111000030}"
+        + @"|HID\VID_0F0D&PID_00C1\6&6&0&0000|HID-compliant game controller|05|0F0D|00C1|HID\VID_0F0D&PID_00C1";
 
     private readonly string home = Path.Combine(Path.GetTempPath(), "hidninja-" + Guid.NewGuid().ToString("N"));
 
@@ -43,12 +45,13 @@ public class HidNinjaTests : IDisposable
     public void GamePadsAndJoysticksTakeTheirOemNameFromTheRegistryOthersKeepTheirDescription()
     {
         SetOemName("VID_044F&PID_B10A", "Flight Stick X");
+        SetOemName("VID_054C&PID_0CE6", "Wireless Controller");
         SetOemName("VID_046D&PID_C52B", "Not a game controller");
 
-        var names = Run(StickLine, PadLine, KeyboardLine).Where(line => !line.StartsWith("  ")).ToArray();
+        var names = Run(StickLine, PadLine, OtherPadLine, KeyboardLine).Where(line => !line.StartsWith("  ")).ToArray();
 
-        // The pad has no OEM entry, so it keeps its description; the keyboard is no game controller.
-        Assert.Equal(new[] { "Flight Stick X", "HID-compliant game controller", "HID Keyboard Device" }, names);
+        // The other pad has no OEM entry, so it keeps its description; the keyboard is no game controller.
+        Assert.Equal(new[] { "Flight Stick X", "Wireless Controller", "HID-compliant game controller", "HID Keyboard Device" }, names);
     }
 
     [Fact]

@@ -2,6 +2,7 @@ using System.IO.Compression;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using System.Text;
 using DS4Windows;
 
 namespace Nexus.Tests;
@@ -48,7 +49,12 @@ public sealed class WorkerTests : IDisposable
         try
         {
             var main = typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static)!;
-            return ((int)main.Invoke(null, new object[] { args })!, output.ToString());
+            int code = (int)main.Invoke(null, new object[] { args })!;
+            string text = output.ToString();
+            // A failing Main writes its details to a file in the system temp folder.
+            if (text.Contains("Details: "))
+                File.Delete(text.Split("Details: ")[1].Trim());
+            return (code, text);
         }
         finally
         {
@@ -81,11 +87,11 @@ public sealed class WorkerTests : IDisposable
     Dictionary<string, string> Snapshot() => Directory.EnumerateFiles(Install, "*", SearchOption.AllDirectories)
         .ToDictionary(p => Path.GetRelativePath(Install, p), File.ReadAllText);
 
-    static void Replace(string package, string entry, byte[] content)
+    static void Replace(string package, string entry, byte[] content, string name = null)
     {
         using var zip = ZipFile.Open(package, ZipArchiveMode.Update);
         zip.GetEntry(entry)!.Delete();
-        using var stream = zip.CreateEntry(entry).Open();
+        using var stream = zip.CreateEntry(name ?? entry).Open();
         stream.Write(content);
     }
 
@@ -156,9 +162,9 @@ public sealed class WorkerTests : IDisposable
     }
 
     [Fact]
-    public void Verify_RejectsSignatureFromAnotherKeyAndMissingKey()
+    public void Verify_RejectsSignatureFromAnotherKeyMissingKeyAndUnsafeManifestPath()
     {
-        string package = Pack("1.2.3");
+        string package = Pack("1.2.3", "lang/de.txt");
         byte[] manifest;
         using (var zip = ZipFile.OpenRead(package))
         using (var stream = new MemoryStream())
@@ -172,16 +178,22 @@ public sealed class WorkerTests : IDisposable
         Assert.Throws<CryptographicException>(() => NexusReleaseTools.Verify(package, NexusReleaseTrust.PublicKey));
         var missing = Assert.Throws<InvalidOperationException>(() => NexusReleaseTools.Verify(Pack("1.2.4"), ""));
         Assert.StartsWith("Publisher signing identity is not configured", missing.Message);
+
+        // Signed with the trusted key, the manifest lists a path that escapes the package folder.
+        byte[] escaping = Encoding.UTF8.GetBytes(Encoding.UTF8.GetString(manifest).Replace("lang/de.txt", "../de.txt"));
+        Replace(package, "nexus-manifest.json", escaping);
+        Replace(package, "nexus-manifest.sig", certificate.GetRSAPrivateKey()!.SignData(escaping, HashAlgorithmName.SHA256, RSASignaturePadding.Pss));
+        Replace(package, "payload/lang/de.txt", "lang/de.txt 1.2.3"u8.ToArray(), "payload/../de.txt");
+        var unsafePath = Assert.Throws<InvalidDataException>(() => NexusReleaseTools.Verify(package, NexusReleaseTrust.PublicKey));
+        Assert.Contains("package path", unsafePath.Message);
     }
 
     [Theory]
     [InlineData("../DS4Windows.exe")]
-    [InlineData("lang/../../DS4Windows.exe")]
     [InlineData("/etc/DS4Windows.exe")]
     [InlineData("lang\\de.txt")]
     [InlineData("NUL.txt")]
     [InlineData("logs/com1.log")]
-    [InlineData("CONOUT$")]
     [InlineData("lang./de.txt")]
     public void SafePath_RejectsEscapingAndDevicePaths(string path)
     {

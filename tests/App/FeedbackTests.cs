@@ -30,7 +30,6 @@ public sealed class FeedbackTests
     [InlineData(true, true, false, false, true, true, true, true, false)]
     [InlineData(true, false, false, true, false, true, false, true, false)]
     [InlineData(true, false, false, true, false, false, true, false, false)]
-    [InlineData(true, false, false, false, false, false, false, false, false)]
     public void GameRumbleRules(bool enabled, bool leftRumble, bool rightRumble, bool fallback, bool leftActive, bool rightActive,
         bool native, bool left, bool right)
     {

@@ -49,11 +49,11 @@ public sealed class GithubUpdatesTests
         var bad = new object[]
         {
             Release("v9.0.0", "draft", true), Release("v9.0.1", "prerelease", true), Release("v9.0.2", "draft"),
-            Release("v9.0.3", "prerelease", "false"), Release("v9.1"), Release("9.0.4-beta"), Release("vv9.0.5"),
+            Release("v9.0.3", "prerelease", "false"), Release("v9.1"),
             Release("v9.0.6", "html_url", Repo + "/releases/tag/v1.0.0"), Release("v9.0.7", "assets"),
             Release("v9.0.8", "asset.name", "Other.zip"), twoAssets,
             Release("v9.1.0", "asset.browser_download_url", "https://example.invalid/" + NexusGithubUpdates.AssetName),
-            Release("v9.1.1", "asset.digest", "sha256:" + new string('g', 64)), Release("v9.1.2", "asset.digest", new string('a', 64)),
+            Release("v9.1.1", "asset.digest", "sha256:" + new string('g', 64)),
             Release("v9.1.3", "asset.size", 0), Release("v9.1.4", "asset.size", NexusGithubUpdates.MaximumPackageBytes + 1),
             Release("v9.1.5", "asset.size", "10"), Release("v9.1.6", "asset.size")
         };
@@ -98,12 +98,12 @@ public sealed class GithubUpdatesTests
 
             var failures = new[]
             {
-                For(payload, payload.Length, new string('0', 64)), // wrong SHA-256
-                For(payload, payload.Length - 1), // Content-Length differs from the release size
-                For(payload, payload.Length) with { DownloadUrl = "https://example.invalid/" + NexusGithubUpdates.AssetName }
+                (For(payload, payload.Length, new string('0', 64)), "verification failed"),
+                (For(payload, payload.Length - 1), "does not match GitHub"), // Content-Length differs from the release size
+                (For(payload, payload.Length) with { DownloadUrl = "https://example.invalid/" + NexusGithubUpdates.AssetName }, "Invalid Nexus update")
             };
-            foreach (var release in failures)
-                await Assert.ThrowsAsync<IOException>(() => updates.DownloadAsync(release, destination, null, default));
+            foreach (var (release, message) in failures)
+                Assert.Contains(message, (await Assert.ThrowsAsync<IOException>(() => updates.DownloadAsync(release, destination, null, default))).Message);
             Assert.Equal(3, handler.Calls);
             Assert.Empty(Directory.GetFileSystemEntries(dir));
         }

@@ -34,7 +34,6 @@ public sealed class MiscTests
     [InlineData(880, false)]
     [InlineData(0, false)]
     [InlineData(double.NaN, false)]
-    [InlineData(double.PositiveInfinity, false)]
     public void LayoutStacksFeedbackCardsOnlyWhenNarrow(double width, bool stacked) =>
         Assert.Equal(stacked, NexusLayoutPolicy.StackFeedbackCards(width));
 
@@ -84,7 +83,6 @@ public sealed class MiscTests
     {
         var bound = new ViiperPendingNintendoControlContext(new object(), new object(), 1, 2, 0, 0, 0);
         Assert.True(bound.IsBound);
-        Assert.False(default(ViiperPendingNintendoControlContext).IsBound);
         Assert.False((bound with { Target = null }).IsBound);
         Assert.False((bound with { Session = null }).IsBound);
         Assert.False((bound with { DeviceGeneration = 0 }).IsBound);

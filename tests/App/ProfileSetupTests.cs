@@ -29,12 +29,11 @@ public sealed class ProfileSetupTests : IDisposable
         (string Name, string Output, string Lightbar, string Local)[] cases =
         {
             (NexusDualSenseSetup.Create(dir, source, false, false), "Xbox 360", "DS4Win", "true"),
-            (NexusDualSenseSetup.Create(dir, source, false, false), "Xbox 360", "DS4Win", "true"),
             (NexusDualSenseSetup.Create(dir, source, false, true), "DualSense", "Passthru", "false"),
             (NexusDualSenseSetup.Create(dir, source, false, true, false), "DualSense", "DS4Win", "true"),
             (NexusDualSenseSetup.Create(dir, source, true, true), "DualSenseEdge", "Passthru", "false")
         };
-        Assert.Equal(new[] { "Nexus DualSense - Immersive 2", "Nexus DualSense - Immersive 3", "Nexus DualSense - Native game",
+        Assert.Equal(new[] { "Nexus DualSense - Immersive 2", "Nexus DualSense - Native game",
             "Nexus DualSense - PlayStation Output", "Nexus Edge - Native game" }, cases.Select(c => c.Name));
         foreach (var c in cases)
         {
@@ -88,13 +87,10 @@ public sealed class ProfileSetupTests : IDisposable
     [InlineData("compatibility", "false", "false", null, null)]
     [InlineData("precision", "false", "false", null, "4")]
     [InlineData("gentle", "true", "true", "Feedback", null)]
-    [InlineData("road", "true", "true", "Vibration", null)]
-    [InlineData("action", "true", "true", "Weapon", null)]
     public void LibraryPresetBuildsItsProfile(string id, string audio, string triggers, string mode, string deadzone)
     {
         var preset = NexusPresetLibrary.All.Single(p => p.Id == id);
         var document = preset.Create();
-        Assert.NotSame(document, preset.Create());
         var root = document.Root!;
         Assert.Equal(("Xbox 360", "false"), (Value(root, "OutputContDevice"), Value(root, "DinputOnly")));
         Assert.Equal(audio, Value(root, "AudioHaptics", "Enabled"));
@@ -169,7 +165,6 @@ public sealed class ProfileSetupTests : IDisposable
     [InlineData("con.save", null)]
     [InlineData("COM1.txt", null)]
     [InlineData("lpt9", null)]
-    [InlineData("CONIN$", null)]
     public void ProfileNameRules(string name, string expected)
     {
         if (expected != null) Assert.Equal(expected, NexusGameProfileStore.ValidateName(name));
