@@ -107,9 +107,7 @@ internal sealed class ControlService
         {
             NexusDualSenseSetup.Replace(root, "AudioHaptics", audio);
             NexusDualSenseSetup.Replace(root, "TriggerLab", triggers);
-            string temp = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
-            try { document.Save(temp); File.Move(temp, path, true); }
-            finally { File.Delete(temp); }
+            NexusMaintenance.SaveAtomic(document, path);
         }
         Global.store.audioHapticsSettings[slot] = liveAudio[slot] = audio;
         Global.store.triggerLabSettings[slot] = triggers;

@@ -117,7 +117,7 @@ internal static class NexusMaintenance
     /// </summary>
     internal static void SaveAtomic(XDocument document, string path) => WriteAtomic(path, document.Save);
 
-    private static void WriteAtomic(string path, Action<string> write)
+    internal static void WriteAtomic(string path, Action<string> write)
     {
         var temp = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
         try

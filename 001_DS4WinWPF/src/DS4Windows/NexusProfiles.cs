@@ -136,16 +136,7 @@ internal static class NexusProfileHistory
     {
         NexusGameProfileStore.ReadXml(versionPath);
         Record(profilePath);
-        var temp = profilePath + "." + Guid.NewGuid().ToString("N") + ".tmp";
-        try
-        {
-            File.Copy(versionPath, temp);
-            File.Move(temp, profilePath, true);
-        }
-        finally
-        {
-            if (File.Exists(temp)) File.Delete(temp);
-        }
+        NexusMaintenance.WriteAtomic(profilePath, temp => File.Copy(versionPath, temp));
     }
 }
 
