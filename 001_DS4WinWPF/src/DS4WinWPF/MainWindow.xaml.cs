@@ -83,7 +83,7 @@ namespace DS4WinWPF
 
         private void Start_Click(object sender, RoutedEventArgs e) => Run(() =>
         {
-            if (!App.rootHub.Start()) throw new InvalidOperationException("The controller service could not start. See the log below.");
+            App.rootHub.Start();
             RefreshSlots();
         });
 

@@ -39,9 +39,9 @@ internal sealed class ControlService
     /// <summary>
     /// Takes the connected controllers into the slots in order and loads each slot's profile.
     /// </summary>
-    internal bool Start()
+    internal void Start()
     {
-        if (running) return true;
+        if (running) return;
         var found = DS4Device.FindControllers();
         for (int i = 0; i < found.Length && i < CURRENT_DS4_CONTROLLER_LIMIT; i++) DS4Controllers[i] = found[i];
         running = true;
@@ -57,7 +57,6 @@ internal sealed class ControlService
             Stop();
             throw;
         }
-        return true;
     }
 
     internal void Stop()

@@ -309,14 +309,14 @@ internal sealed class NexusGameLibraryWindow : Window
             if (Microsoft.Win32.Registry.GetValue(@"HKEY_CURRENT_USER\Software\Valve\Steam", "SteamPath", null) is string steam &&
                 !string.IsNullOrWhiteSpace(steam))
             {
-                // Case-insensitive set, so a library listed in both the registry and
-                // libraryfolders.vdf is scanned once.
-                var roots = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { steam };
+                // Full paths in a case-insensitive set, so a library listed in both the registry
+                // and libraryfolders.vdf, with either separator, is scanned once.
+                var roots = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { Path.GetFullPath(steam) };
                 string library = Path.Combine(steam, "steamapps", "libraryfolders.vdf");
                 if (File.Exists(library))
                 {
                     foreach (Match match in Regex.Matches(File.ReadAllText(library), "\"path\"\\s*\"([^\"]+)\""))
-                        roots.Add(match.Groups[1].Value.Replace(@"\\", @"\"));
+                        roots.Add(Path.GetFullPath(match.Groups[1].Value.Replace(@"\\", @"\")));
                 }
                 foreach (string root in roots)
                 {
