@@ -47,7 +47,7 @@ namespace DS4WinWPF
         /// </summary>
         private static bool CreateDefaultProfile()
         {
-            NexusPresetLibrary.All.First(preset => preset.Name == "Controller Compatibility").Create()
+            NexusPresetLibrary.All.First(preset => preset.Id == "compatibility").Create()
                 .Save(Path.Combine(Global.appdatapath, "Profiles", "Default.xml"));
             return true;
         }

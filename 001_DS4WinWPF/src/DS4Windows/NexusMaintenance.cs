@@ -25,24 +25,18 @@ internal static class NexusMaintenance
         var stamp = DateTime.Now.ToString("yyyyMMdd-HHmmss");
         var zip = Path.Combine(folder, $"Nexus-backup-{stamp}.zip");
         for (int i = 2; File.Exists(zip); i++) zip = Path.Combine(folder, $"Nexus-backup-{stamp}-{i}.zip");
-        var temp = zip + "." + Guid.NewGuid().ToString("N") + ".tmp";
-        try
+        WriteAtomic(zip, temp =>
         {
-            using (var archive = ZipFile.Open(temp, ZipArchiveMode.Create))
-                foreach (var file in Directory.EnumerateFiles(root, "*", SearchOption.AllDirectories))
-                {
-                    var relative = Path.GetRelativePath(root, file);
-                    var top = relative.Split(Path.DirectorySeparatorChar)[0];
-                    if (top.Equals("Backups", StringComparison.OrdinalIgnoreCase) || top.Equals("Logs", StringComparison.OrdinalIgnoreCase)
-                        || relative == PendingRestore || relative == PendingReset) continue;
-                    archive.CreateEntryFromFile(file, relative.Replace(Path.DirectorySeparatorChar, '/'));
-                }
-            File.Move(temp, zip);
-        }
-        finally
-        {
-            if (File.Exists(temp)) File.Delete(temp);
-        }
+            using var archive = ZipFile.Open(temp, ZipArchiveMode.Create);
+            foreach (var file in Directory.EnumerateFiles(root, "*", SearchOption.AllDirectories))
+            {
+                var relative = Path.GetRelativePath(root, file);
+                var top = relative.Split(Path.DirectorySeparatorChar)[0];
+                if (top.Equals("Backups", StringComparison.OrdinalIgnoreCase) || top.Equals("Logs", StringComparison.OrdinalIgnoreCase)
+                    || relative == PendingRestore || relative == PendingReset) continue;
+                archive.CreateEntryFromFile(file, relative.Replace(Path.DirectorySeparatorChar, '/'));
+            }
+        });
         return zip;
     }
 

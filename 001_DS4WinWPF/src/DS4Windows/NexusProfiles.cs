@@ -125,8 +125,9 @@ internal static class NexusProfileHistory
         // Each version gets a later time than any already kept, so two saves within the clock's
         // resolution still list in order.
         var time = DateTime.UtcNow;
-        while (File.Exists(Path.Combine(folder, time.ToString(TimeFormat, CultureInfo.InvariantCulture) + ".xml"))) time = time.AddTicks(1);
-        File.Copy(profilePath, Path.Combine(folder, time.ToString(TimeFormat, CultureInfo.InvariantCulture) + ".xml"), false);
+        string Version() => Path.Combine(folder, time.ToString(TimeFormat, CultureInfo.InvariantCulture) + ".xml");
+        while (File.Exists(Version())) time = time.AddTicks(1);
+        File.Copy(profilePath, Version(), false);
     }
 
     /// <summary>
