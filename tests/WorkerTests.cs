@@ -235,7 +235,9 @@ public sealed class WorkerTests : IDisposable
 
         NexusReleaseTools.Rollback(Install, backup);
 
-        Assert.Empty(Directory.EnumerateFiles(Install, "*", SearchOption.AllDirectories));
+        // The emptied subfolder goes too, so installing into the folder again is allowed.
+        Assert.Empty(Directory.EnumerateFileSystemEntries(Install));
+        NexusReleaseTools.Apply(Stage(Pack("1.2.4", "lang/de.txt")), Install);
     }
 
     [Fact]

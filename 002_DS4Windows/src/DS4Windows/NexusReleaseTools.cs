@@ -121,7 +121,9 @@ internal static class NexusReleaseTools
         // every path is validated before any file is restored.
         foreach(string p in state.NewFiles)Under(installRoot,p);
         foreach(var f in state.OriginalFiles)AtomicCopy(Under(backup,"files/"+f.Path),Under(installRoot,f.Path),f.Sha256);
-        var original=state.OriginalFiles.Select(x=>x.Path).ToHashSet(StringComparer.OrdinalIgnoreCase);foreach(string p in state.NewFiles.Where(n=>!original.Contains(n)))File.Delete(Under(installRoot,p));WriteState(Path.Combine(backup,"rollback.json"),state with{State="RolledBack"});
+        // Folders that deleting an added file leaves empty are removed up to the install root, so
+        // a rolled-back fresh install leaves an empty folder that Apply accepts again.
+        var original=state.OriginalFiles.Select(x=>x.Path).ToHashSet(StringComparer.OrdinalIgnoreCase);foreach(string p in state.NewFiles.Where(n=>!original.Contains(n))){string path=Under(installRoot,p);File.Delete(path);for(var d=new FileInfo(path).Directory;d is not null&&d.FullName.Length>state.InstallRoot.Length&&d.Exists&&!d.EnumerateFileSystemInfos().Any();d=d.Parent)d.Delete();}WriteState(Path.Combine(backup,"rollback.json"),state with{State="RolledBack"});
     }
     /// <summary>
     /// A plain release gets stage 2 and number 0.
