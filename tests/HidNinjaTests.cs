@@ -60,10 +60,10 @@ public class HidNinjaTests : IDisposable
         Assert.Empty(Run());
     }
 
-    /// <summary>Mono keeps HKEY_CURRENT_USER under $HOME/.mono/registry/CurrentUser, one lower-case folder per key.</summary>
+    /// <summary>Mono keeps HKEY_LOCAL_MACHINE under $MONO_REGISTRY_PATH/LocalMachine, one lower-case folder per key.</summary>
     private void SetOemName(string vidPid, string name)
     {
-        var key = Path.Combine(home, ".mono/registry/CurrentUser",
+        var key = Path.Combine(home, "registry/LocalMachine",
             @"SYSTEM\CurrentControlSet\Control\MediaProperties\PrivateProperties\Joystick\OEM\".Replace('\\', '/').ToLowerInvariant(),
             vidPid.ToLowerInvariant());
         Directory.CreateDirectory(key);
@@ -81,6 +81,7 @@ public class HidNinjaTests : IDisposable
             RedirectStandardError = true,
         };
         start.Environment["HOME"] = home;
+        start.Environment["MONO_REGISTRY_PATH"] = Path.Combine(home, "registry");
         start.Environment["HIDNINJA_DEVICE_LIST"] = list;
         using var process = Process.Start(start)!;
         var output = process.StandardOutput.ReadToEndAsync();

@@ -92,9 +92,9 @@ namespace HidNinja
             string keyPath = @"SYSTEM\CurrentControlSet\Control\MediaProperties\PrivateProperties\Joystick\OEM\" + vidPid;
 
             string value = null;
-            // The key is read from HKEY_CURRENT_USER. A missing key or a missing value gives null,
+            // The key is read from HKEY_LOCAL_MACHINE. A missing key or a missing value gives null,
             // and the caller then falls back to Description.
-            using (RegistryKey oemKey = Registry.CurrentUser.OpenSubKey(keyPath))
+            using (RegistryKey oemKey = Registry.LocalMachine.OpenSubKey(keyPath))
             {
                 if (oemKey != null)
                 {
