@@ -394,8 +394,8 @@ namespace DS4WinWPF.DS4Forms
                         $"Physical L2/R2: {state.L2}/{state.R2}; trigger feedback bytes L/R: {raw.LeftTriggerFeedback:X2}/{raw.RightTriggerFeedback:X2}; effect modes: {raw.TriggerEffectModes:X2}; input valid: {raw.IsValid}; Edge layout: {raw.IsEdgeLayout}";
                 }
 
-                // statusText reflects the last tick. SetText throws if another process holds the
-                // clipboard open, which the catch reports as busy.
+                // statusText reflects the last tick. SetText throws a COMException if another process
+                // holds the clipboard open, which the first catch reports as busy.
                 Clipboard.SetText(
                     "Nexus feedback setup\n" +
                     Title + "\n" +
@@ -406,9 +406,13 @@ namespace DS4WinWPF.DS4Forms
                     $"{notice.Text}\n{inputSummary}\n{string.Join("\n", triggerTestResults.Values)}\n{device.NexusTriggerDiagnostics}\n{App.rootHub.GetAudioHapticsOutputDiagnostics(index)}\nBluetooth helper active: {device.BluetoothAudioPacerActive}; pending speaker frames: {device.PendingBluetoothSpeakerFrames}; presented reports: {device.BluetoothAudioPacerPresentedReports}; rejected reports: {device.BluetoothAudioPacerRejectedReports}; maximum presentation gap (ms): {device.BluetoothAudioPacerMaximumPresentationGapMilliseconds:F2}\nRaw trigger bytes are diagnostics, not a confirmation of rear-stop position or physical sensation.");
                 notice.Text = "Diagnostics copied.";
             }
-            catch
+            catch (System.Runtime.InteropServices.COMException)
             {
                 notice.Text = "Clipboard is busy. Please try again.";
+            }
+            catch (Exception exception)
+            {
+                notice.Text = "Diagnostics could not be copied: " + exception.Message;
             }
         }
     }

@@ -84,7 +84,6 @@ internal sealed class NexusGameLibraryWindow : Window
             {
                 // A manually selected file cancels any Steam/Epic executable probe
                 // that the new SelectionChanged event has just started.
-                discoveryGeneration++;
                 selectionGeneration++;
                 // Clearing the selection raises SelectionChanged, which empties the executable
                 // list. The manual path must therefore be assigned after this line, not before.
@@ -269,7 +268,7 @@ internal sealed class NexusGameLibraryWindow : Window
         try
         {
             var found = await Task.Run(ReadGames);
-            // A newer Refresh or a manual Browse bumps discoveryGeneration. This stale result is
+            // A newer Refresh bumps discoveryGeneration. This stale result is
             // then dropped rather than overwriting the current list.
             if (closed || request != discoveryGeneration) return;
             inventory = found;

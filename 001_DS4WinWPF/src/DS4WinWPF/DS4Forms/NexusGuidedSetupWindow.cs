@@ -96,7 +96,12 @@ internal sealed class NexusGuidedSetupWindow : Window
             return;
         }
         int i = target.Slot;
-        if (!target.Device.TryCopyControllerReadings(App.rootHub.getDS4State(i), App.rootHub.getDS4StateTemp(i), raw, mapped)) return;
+        if (!target.Device.TryCopyControllerReadings(App.rootHub.getDS4State(i), App.rootHub.getDS4StateTemp(i), raw, mapped))
+        {
+            // With no readings copied, a capture still stops once input has been stale for 1500 ms.
+            if (capturing && Environment.TickCount64 - lastFresh > 1500) { capturing = false; captureText.Text = "No fresh input received. Reconnect and repeat."; }
+            return;
+        }
         var s = raw.State;
         preview.Text = $"Left: raw {NexusHealthCapture.Offset(s.LX, s.LY):F1}% → preview {NexusSetupMeasurement.Preview(s.LX, s.LY, (int)left.Value):F1}% · deadzone {left.Value:0}\nRight: raw {NexusHealthCapture.Offset(s.RX, s.RY):F1}% → preview {NexusSetupMeasurement.Preview(s.RX, s.RY, (int)right.Value):F1}% · deadzone {right.Value:0}";
         if (!capturing) return;

@@ -181,7 +181,7 @@ namespace DS4WinWPF.DS4Forms
 
         static bool IsWheelEditor(DependencyObject value)
         {
-            return value is TextBoxBase or ComboBox or RangeBase
+            return value is TextBoxBase or ComboBox or (RangeBase and not ScrollBar)
                 || value is FrameworkElement element
                 && (element.GetType().Namespace
                     ?.StartsWith("Xceed.Wpf.Toolkit") ?? false);
