@@ -34,7 +34,7 @@ internal static class NexusScrollMotion
 {
     /// <summary>WPF scrolls 16 pixels per line and reports 120 per wheel notch.</summary>
     private const double LinePixels = 16, Notch = 120;
-    private const double DurationMilliseconds = 150;
+    internal const double DurationMilliseconds = 150;
 
     /// <summary>
     /// The offset a wheel turn heads for: each notch moves by the wheel's lines (a negative line

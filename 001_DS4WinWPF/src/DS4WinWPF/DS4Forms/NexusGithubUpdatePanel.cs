@@ -25,13 +25,13 @@ internal sealed class NexusGithubUpdatePanel : StackPanel
         check = Button("Check for Updates", actions); download = Button("Download Update", actions);
         download.IsEnabled = false; cancel = Button("Cancel", actions); cancel.Visibility = Visibility.Collapsed;
         // Release is cleared first so a failed check leaves Download disabled. A release counts as
-        // available only when newer than 1.0.2. Bytes / 1048576 gives MB, so 52428800 shows as
-        // 50.0 MB.
-        check.Click += async (_, _) => { if (busy) return; Begin(); release = null; message.Text = "Checking GitHub…"; try { release = await updates.CheckAsync(operation.Token); message.Text = release is null ? "No compatible stable v1 download has been published on GitHub yet. Your installed app has not been changed." : NexusGithubUpdates.IsNewer(release.Version, "1.0.2") ? $"Version {release.Version} is available · {release.Size / 1048576.0:0.0} MB." : "You're up to date · installed 1.0.2."; } catch (OperationCanceledException) { message.Text = "Update check cancelled or timed out. You can try again."; } catch (Exception fault) { message.Text = "Could not check GitHub: " + fault.Message; } finally { End(); } };
+        // available only when newer than NexusIdentity.Version. Bytes / 1048576 gives MB, so 52428800
+        // shows as 50.0 MB.
+        check.Click += async (_, _) => { if (busy) return; Begin(); release = null; message.Text = "Checking GitHub…"; try { release = await updates.CheckAsync(operation.Token); message.Text = release is null ? "No compatible stable v1 download has been published on GitHub yet. Your installed app has not been changed." : NexusGithubUpdates.IsNewer(release.Version, NexusIdentity.Version) ? $"Version {release.Version} is available · {release.Size / 1048576.0:0.0} MB." : $"You're up to date · installed {NexusIdentity.Version}."; } catch (OperationCanceledException) { message.Text = "Update check cancelled or timed out. You can try again."; } catch (Exception fault) { message.Text = "Could not check GitHub: " + fault.Message; } finally { End(); } };
         download.Click += async (_, _) =>
         {
             if (release is null || busy) return;
-            var dialog = new SaveFileDialog { FileName = "DS4Windows-Nexus-x64.zip", Filter = "Nexus Update (*.zip)|*.zip", OverwritePrompt = true };
+            var dialog = new SaveFileDialog { FileName = NexusGithubUpdates.AssetName, Filter = "Nexus Update (*.zip)|*.zip", OverwritePrompt = true };
             if (dialog.ShowDialog(Window.GetWindow(this)) != true) return;
             Begin();
             // The download folder is opened only after DownloadAsync completes without throwing.
@@ -42,7 +42,7 @@ internal sealed class NexusGithubUpdatePanel : StackPanel
         };
         // Cancelling the token surfaces in the handlers as OperationCanceledException.
         cancel.Click += (_, _) => operation?.Cancel();
-        var releasesButton = Button("View GitHub Releases ↗", actions); releasesButton.Click += (_, _) => Util.StartProcessHelper("https://github.com/telsalix/DS4WindowsNexus/releases");
+        var releasesButton = Button("View GitHub Releases ↗", actions); releasesButton.Click += (_, _) => Util.StartProcessHelper(NexusGithubUpdates.ReleasesPage);
         // Leaving the visual tree cancels any check or download still running.
         Unloaded += (_, _) => operation?.Cancel();
     }
@@ -58,7 +58,7 @@ internal sealed class NexusGithubUpdatePanel : StackPanel
     }
     private void End()
     {
-        // Download is re-enabled only for a known release newer than 1.0.2.
-        busy = false; check.IsEnabled = true; cancel.Visibility = Visibility.Collapsed; download.IsEnabled = release is not null && NexusGithubUpdates.IsNewer(release.Version, "1.0.2");
+        // Download is re-enabled only for a known release newer than NexusIdentity.Version.
+        busy = false; check.IsEnabled = true; cancel.Visibility = Visibility.Collapsed; download.IsEnabled = release is not null && NexusGithubUpdates.IsNewer(release.Version, NexusIdentity.Version);
     }
 }

@@ -114,7 +114,7 @@ public partial class NexusHealthWindow : Window
     /// The report is assembled from the text currently on screen, so it reflects whatever the last
     /// completed or interrupted run displayed.
     /// </summary>
-    private string Report() => NexusMaintenance.Redact($"DS4Windows Nexus DS4Windows Nexus v1\n{DateTimeOffset.Now:O}\n{deviceText.Text}\n{liveHealth.Text}\n\nRESTING STICKS\n{idleResult.Text}\n\nINPUT CHECK\n{string.Join("\n", buttonItems.Items.Cast<string>())}\n{rangeResult.Text}\n\nREPORT TIMING\n{timingResult.Text}\nRead-only observations, not a hardware fault diagnosis or end-to-end latency measurement. Identifiers redacted; review before sharing.");
+    private string Report() => NexusMaintenance.Redact($"{NexusIdentity.Name} {NexusIdentity.DisplayVersion}\n{DateTimeOffset.Now:O}\n{deviceText.Text}\n{liveHealth.Text}\n\nRESTING STICKS\n{idleResult.Text}\n\nINPUT CHECK\n{string.Join("\n", buttonItems.Items.Cast<string>())}\n{rangeResult.Text}\n\nREPORT TIMING\n{timingResult.Text}\nRead-only observations, not a hardware fault diagnosis or end-to-end latency measurement. Identifiers redacted; review before sharing.");
     private void Copy_Click(object sender, RoutedEventArgs e)
     {
         // Clipboard.SetText can throw while another process holds the clipboard, and any failure

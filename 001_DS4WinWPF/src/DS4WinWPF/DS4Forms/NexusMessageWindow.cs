@@ -20,7 +20,7 @@ internal sealed class NexusMessageWindow : Window
 
     private NexusMessageWindow(string title, string message, string logPath)
     {
-        Title = "DS4Windows Nexus · " + title; Width = 660; Height = 430; MinWidth = 500; MinHeight = 320;
+        Title = NexusIdentity.Name + " · " + title; Width = 660; Height = 430; MinWidth = 500; MinHeight = 320;
         MaxHeight = SystemParameters.WorkArea.Height; MaxWidth = SystemParameters.WorkArea.Width;
         WindowStyle = WindowStyle.None; WindowStartupLocation = WindowStartupLocation.CenterScreen;
         FontFamily = new FontFamily("Segoe UI");

@@ -49,7 +49,7 @@ internal sealed class NexusReleaseWindow : Window
         backups = new ListBox { Height = 140 };
         installerManaged = InstallerManaged(AppContext.BaseDirectory);
         var p = NexusWorkspaceUi.Setup(this, "Updates and Recovery", 880, 800);
-        p.Children.Add(NexusWorkspaceUi.Text("Installed: DS4Windows Nexus v1"));
+        p.Children.Add(NexusWorkspaceUi.Text("Installed: " + DS4Windows.NexusIdentity.DisplayVersion));
         p.Children.Add(new NexusGithubUpdatePanel());
         p.Children.Add(NexusWorkspaceUi.Text("Advanced Update Recovery", 18));
         p.Children.Add(NexusWorkspaceUi.Text("Verified updates use a signed Nexus update package. The publisher key is embedded in the application; packages cannot supply their own trusted key. Signed in-place installation is separate from GitHub download verification."));
@@ -85,8 +85,8 @@ internal sealed class NexusReleaseWindow : Window
                 // The window may close while verification runs, so its controls are left alone
                 // after that.
                 if (closed) return;
-                // Compares against the fixed string 1.0.2, not the "v1" label shown above.
-                var newer = DS4Windows.NexusReleaseTools.IsNewer(release.Manifest.Version, "1.0.2");
+                // Compares against NexusIdentity.Version, not the "v1" label shown above.
+                var newer = DS4Windows.NexusReleaseTools.IsNewer(release.Manifest.Version, DS4Windows.NexusIdentity.Version);
                 status.Text = $"Verified publisher and {release.Manifest.Files.Length} files · {release.Manifest.Version}. " + (newer ? "Ready to install." : "This package is not newer than the current build. Use rollback for an earlier installed version.");
                 // Installer-managed copies never enable Install, even for a newer package.
                 if (newer && !installerManaged) { package = path; apply.IsEnabled = true; }

@@ -90,7 +90,7 @@ namespace DS4WinWPF.DS4Forms
                     clock.Elapsed.TotalMilliseconds));
                 // The animation lasts at most 150 ms. The tick that reaches it writes the final
                 // position and stops.
-                if (clock.Elapsed.TotalMilliseconds >= 150)
+                if (clock.Elapsed.TotalMilliseconds >= NexusScrollMotion.DurationMilliseconds)
                     Stop();
             }
 

@@ -32,7 +32,7 @@ namespace DS4WinWPF.DS4Forms
                 && File.Exists(logPath);
             // The copied text holds the full exception, including its stack trace, after the two
             // paths.
-            diagnosticText = "DS4Windows Nexus DS4Windows Nexus v1\n" +
+            diagnosticText = $"{NexusIdentity.Name} {NexusIdentity.DisplayVersion}\n" +
                 $"Settings: {settingsFolderText.Text}\n" +
                 $"Log: {logPathText.Text}\n\n" +
                 error;
