@@ -56,18 +56,18 @@ namespace HidNinja
                     SetupDiGetDeviceProperty(devInfoSet, ref data, ref DEVPKEY_Device_HardwareIds, ref propertyType,
                     propertyBuffer, propertyBuffer.Length, ref propertyRequiredBufferSize, 0);
 
-                    string longDesc = Encoding.Unicode.GetString(propertyBuffer);
+                    string hardwareIdList = Encoding.Unicode.GetString(propertyBuffer);
                     // Multi_Sz holds null-separated strings ending in a double null
-                    string[] hwIds = longDesc.Remove(longDesc.IndexOf("\0\0")).Split(new char[] { '\0' });
+                    string[] hwIds = hardwareIdList.Remove(hardwareIdList.IndexOf("\0\0")).Split(new char[] { '\0' });
                     this.hardwareIds.AddRange(hwIds);
                 }
 
                 // first figure out which specific text value to use
                 usedName = hidDev.Description; // fallback
-                var usagePage = hidDev.Capabilities.Usage;
+                var usage = hidDev.Capabilities.Usage;
                 // Usage values 0x04 and 0x05 cover joysticks and game pads. Only these get a
                 // registry name lookup.
-                if (usagePage == 0x04 || usagePage == 0x05) // joystick or game pad
+                if (usage == 0x04 || usage == 0x05) // joystick or game pad
                 {
                     usedName = GetOEMName() ?? hidDev.Description;
                 }
@@ -84,25 +84,21 @@ namespace HidNinja
 
         private string GetOEMName()
         {
-            string oemName = null;
-
             // The key name is the VID and PID as four uppercase hex digits each, e.g.
             // VID_045E&PID_028E.
             string vidPid = string.Format("VID_{0:X4}&PID_{1:X4}", this.hidDev.Attributes.VendorId, this.hidDev.Attributes.ProductId);
             string keyPath = @"SYSTEM\CurrentControlSet\Control\MediaProperties\PrivateProperties\Joystick\OEM\" + vidPid;
 
-            string value = null;
+            string oemName = null;
             // The key is read from HKEY_LOCAL_MACHINE. A missing key or a missing value gives null,
             // and the caller then falls back to Description.
             using (RegistryKey oemKey = Registry.LocalMachine.OpenSubKey(keyPath))
             {
                 if (oemKey != null)
                 {
-                    value = oemKey.GetValue("OEMName")?.ToString();
+                    oemName = oemKey.GetValue("OEMName")?.ToString();
                 }
             }
-            oemName = value;
-
             return oemName;
         }
     }
