@@ -17,43 +17,43 @@ namespace DS4Windows
         {
             if (source?.Root?.Name != "DS4Windows") throw new InvalidDataException("Save a valid base profile before running setup.");
             var usableNative = nativeGame && nativeFeedbackAvailable;
-            var x = new XDocument(source); var r = x.Root!;
-            Set(r, "OutputContDevice", nativeGame ? (edge ? "DualSenseEdge" : "DualSense") : "Xbox 360");
-            Set(r, "DinputOnly", false); Set(r, "outputDataToDS4", true); Set(r, "LightbarMode", usableNative ? "Passthru" : "DS4Win"); Set(r, "Color", "100,220,205"); Set(r, "ChargingColor", "100,220,205");
-            Set(r, "ledAsBatteryIndicator", false); Set(r, "Rainbow", 0); Set(r, "ChargingType", 0); Set(r, "flashBatteryAt", 0);
-            var c = Child(r, "DualSenseControllerSettings"); var rs = Child(c, "RumbleSettings"); Set(rs, "EmulationMode", "Accurate"); Set(rs, "HapticPowerLevel", 0);
+            var document = new XDocument(source); var root = document.Root!;
+            Set(root, "OutputContDevice", nativeGame ? (edge ? "DualSenseEdge" : "DualSense") : "Xbox 360");
+            Set(root, "DinputOnly", false); Set(root, "outputDataToDS4", true); Set(root, "LightbarMode", usableNative ? "Passthru" : "DS4Win"); Set(root, "Color", "100,220,205"); Set(root, "ChargingColor", "100,220,205");
+            Set(root, "ledAsBatteryIndicator", false); Set(root, "Rainbow", 0); Set(root, "ChargingType", 0); Set(root, "flashBatteryAt", 0);
+            var controller = Child(root, "DualSenseControllerSettings"); var rumble = Child(controller, "RumbleSettings"); Set(rumble, "EmulationMode", "Accurate"); Set(rumble, "HapticPowerLevel", 0);
             // HeadsetPluggedIn is dropped rather than written, unlike the other audio fields.
-            var a = Child(c, "AudioSettings"); Set(a, "EnableSpeakerOutput", usableNative); Set(a, "HeadsetOnlyAudio", false); a.Elements("HeadsetPluggedIn").Remove(); Set(a, "CaptureEndpointId", ""); Set(a, "SpeakerEndpointId", ""); Set(a, "EnableMicrophonePassthrough", false);
-            Replace(r, "AudioHaptics", new AudioHapticsProfileSettings { NexusDefaultsVersion = 1, Enabled = true, GainPercent = 50, Mode = AudioHapticsMode.Mix, Source = AudioHapticsSourceKind.SystemAudio, Response = AudioHapticsResponse.Balanced, BassFocus = AudioHapticsBassFocus.Balanced, Attack = AudioHapticsAttack.Soft, Release = AudioHapticsRelease.Smooth });
+            var audio = Child(controller, "AudioSettings"); Set(audio, "EnableSpeakerOutput", usableNative); Set(audio, "HeadsetOnlyAudio", false); audio.Elements("HeadsetPluggedIn").Remove(); Set(audio, "CaptureEndpointId", ""); Set(audio, "SpeakerEndpointId", ""); Set(audio, "EnableMicrophonePassthrough", false);
+            Replace(root, "AudioHaptics", new AudioHapticsProfileSettings { NexusDefaultsVersion = 1, Enabled = true, GainPercent = 50, Mode = AudioHapticsMode.Mix, Source = AudioHapticsSourceKind.SystemAudio, Response = AudioHapticsResponse.Balanced, BassFocus = AudioHapticsBassFocus.Balanced, Attack = AudioHapticsAttack.Soft, Release = AudioHapticsRelease.Smooth });
             // The return value is ignored; the null check below is the only guard.
             TriggerLabPresetCatalog.TryCreateEffect("soft-resistance", out var effect);
             if (effect == null) throw new InvalidOperationException("The soft resistance preset is unavailable.");
             // The right side gets a clone so the two sides never share one effect instance.
             // Trigger effects run only without usable native feedback, and game rumble fallback
             // only with it.
-            Replace(r, "TriggerLab", new TriggerLabProfileSettings { Enabled = true, Linked = true, LeftActive = !usableNative, RightActive = !usableNative, Left = effect, Right = effect.Clone(), GameRumbleFallback = usableNative, LeftGameRumbleVibration = false, RightGameRumbleVibration = false });
-            return x;
+            Replace(root, "TriggerLab", new TriggerLabProfileSettings { Enabled = true, Linked = true, LeftActive = !usableNative, RightActive = !usableNative, Left = effect, Right = effect.Clone(), GameRumbleFallback = usableNative, LeftGameRumbleVibration = false, RightGameRumbleVibration = false });
+            return document;
         }
 
         internal static string Create(string profileDirectory, XDocument source, bool edge, bool nativeGame, bool nativeFeedbackAvailable = true)
         {
-            var x = Build(source, edge, nativeGame, nativeFeedbackAvailable); Directory.CreateDirectory(profileDirectory);
+            var document = Build(source, edge, nativeGame, nativeFeedbackAvailable); Directory.CreateDirectory(profileDirectory);
             // Existing names are compared case-insensitively. Candidates run "Nexus DualSense -
             // Immersive", then "... 2" up to "... 999".
             var baseName = "Nexus " + (edge ? "Edge" : "DualSense") + (!nativeGame ? " - Immersive" : nativeFeedbackAvailable ? " - Native game" : " - PlayStation Output"); var names = Directory.EnumerateFiles(profileDirectory, "*.xml").Select(Path.GetFileNameWithoutExtension).ToHashSet(StringComparer.OrdinalIgnoreCase)!;
-            for (int i = 1; i <= 999; i++) { var n = baseName + (i == 1 ? "" : " " + i); if (names.Contains(n)) continue; var p = Path.Combine(profileDirectory, n + ".xml");
+            for (int i = 1; i <= 999; i++) { var name = baseName + (i == 1 ? "" : " " + i); if (names.Contains(name)) continue; var path = Path.Combine(profileDirectory, name + ".xml");
                 FileStream stream;
                 // CreateNew fails if the file appeared after enumeration. That number is then
                 // skipped; any other IOException propagates.
-                try { stream = new FileStream(p, FileMode.CreateNew, FileAccess.Write, FileShare.None); }
-                catch (IOException) when (File.Exists(p)) { continue; }
+                try { stream = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.None); }
+                catch (IOException) when (File.Exists(path)) { continue; }
                 // The file is flushed to disk before the name is returned. If saving fails, the
                 // partial file is deleted and the error rethrown.
-                try { using (stream) { x.Save(stream); stream.Flush(true); } return n; }
-                catch { File.Delete(p); throw; } }
+                try { using (stream) { document.Save(stream); stream.Flush(true); } return name; }
+                catch { File.Delete(path); throw; } }
             throw new IOException("No free setup profile name was found.");
         }
-        private static XElement Child(XElement parent, string name) { var e = parent.Element(name); if (e == null) { e = new XElement(name); parent.Add(e); } return e; }
+        private static XElement Child(XElement parent, string name) { var child = parent.Element(name); if (child == null) { child = new XElement(name); parent.Add(child); } return child; }
         /// <summary>
         /// Removes every existing copy before appending, so duplicates collapse and the element
         /// moves to the end.
@@ -64,6 +64,6 @@ namespace DS4Windows
         /// name instead of the type name.
         /// </summary>
         internal static void Replace<T>(XElement root, string name, T value)
-        { var s = new XmlSerializer(typeof(T), new XmlRootAttribute(name)); using var writer = new StringWriter(); var ns = new XmlSerializerNamespaces(); ns.Add("", ""); s.Serialize(writer, value, ns); root.Elements(name).Remove(); root.Add(XElement.Parse(writer.ToString())); }
+        { var serializer = new XmlSerializer(typeof(T), new XmlRootAttribute(name)); using var writer = new StringWriter(); var namespaces = new XmlSerializerNamespaces(); namespaces.Add("", ""); serializer.Serialize(writer, value, namespaces); root.Elements(name).Remove(); root.Add(XElement.Parse(writer.ToString())); }
     }
 }
