@@ -48,27 +48,27 @@ internal sealed class NexusGuidedSetupWindow : Window
         System.Windows.Automation.AutomationProperties.SetName(left, "Left Stick Deadzone");
         System.Windows.Automation.AutomationProperties.SetName(right, "Right Stick Deadzone");
         page.Children.Add(NexusWorkspaceUi.Text(target?.Label ?? "Select a connected controller first."));
-        var c = NexusWorkspaceUi.Section(page, "1 · Measure Resting Input");
-        c.Children.Add(NexusWorkspaceUi.Text("Set the controller on a stable surface and release both sticks. Capture five seconds. Large movement or too few fresh samples invalidates the recommendation."));
+        var measure = NexusWorkspaceUi.Section(page, "1 · Measure Resting Input");
+        measure.Children.Add(NexusWorkspaceUi.Text("Set the controller on a stable surface and release both sticks. Capture five seconds. Large movement or too few fresh samples invalidates the recommendation."));
         // Starting a capture discards the previous measurement and disables saving until a new
         // capture is Ready. lastFresh is reset so the stale-input timeout counts from this moment.
-        NexusWorkspaceUi.Button(c, "Capture Resting Input · 5 Seconds", () => { EnsureTarget(); measurement = new(); capturing = true; captureClock.Restart(); lastFresh = Environment.TickCount64; save.IsEnabled = false; captureText.Text = "Capturing… keep the controller still."; }, true);
-        c.Children.Add(captureText);
-        var b = NexusWorkspaceUi.Section(page, "2 · Preview Software Deadzones");
-        b.Children.Add(NexusWorkspaceUi.Text("Move and rotate both sticks after capture. The preview shows radial deadzone remapping only; anti-deadzone, response curves and game settings can change the final result. No live mappings change here."));
-        b.Children.Add(NexusWorkspaceUi.Text("Left Stick · 0–35 Raw Units (127 ≈ Full Axis)"));
-        b.Children.Add(left);
-        b.Children.Add(NexusWorkspaceUi.Text("Right Stick · 0–35 Raw Units"));
-        b.Children.Add(right);
-        b.Children.Add(preview);
+        NexusWorkspaceUi.Button(measure, "Capture Resting Input · 5 Seconds", () => { EnsureTarget(); measurement = new(); capturing = true; captureClock.Restart(); lastFresh = Environment.TickCount64; save.IsEnabled = false; captureText.Text = "Capturing… keep the controller still."; }, true);
+        measure.Children.Add(captureText);
+        var deadzones = NexusWorkspaceUi.Section(page, "2 · Preview Software Deadzones");
+        deadzones.Children.Add(NexusWorkspaceUi.Text("Move and rotate both sticks after capture. The preview shows radial deadzone remapping only; anti-deadzone, response curves and game settings can change the final result. No live mappings change here."));
+        deadzones.Children.Add(NexusWorkspaceUi.Text("Left Stick · 0–35 Raw Units (127 ≈ Full Axis)"));
+        deadzones.Children.Add(left);
+        deadzones.Children.Add(NexusWorkspaceUi.Text("Right Stick · 0–35 Raw Units"));
+        deadzones.Children.Add(right);
+        deadzones.Children.Add(preview);
 
-        var d = NexusWorkspaceUi.Section(page, "3 · Check Gyro Calibration");
-        d.Children.Add(NexusWorkspaceUi.Text("The resting capture includes gyro motion when the controller exposes it. Zero readings alone do not prove that gyro is available. To restart Nexus's supported continuous gyro calibration, keep it still and use the button below, then measure again."));
-        NexusWorkspaceUi.Button(d, "Reset Runtime Gyro Bias", () => { EnsureTarget(); if ((target.Device.FeatureSet & VidPidFeatureSet.NoGyroCalib) != 0) throw new InvalidOperationException("This device reports no gyro calibration support."); target.Device.ResetContinuousGyroCalibration(); captureText.Text = "Calibration reset requested. Keep still, wait a few seconds, then capture again. Support depends on the device."; });
-        c = NexusWorkspaceUi.Section(page, "4 · Review and Save a Tuned Copy");
-        c.Children.Add(NexusWorkspaceUi.Text("Your original profile is preserved. The new copy uses radial deadzones. Review its remaining settings before assigning it to a controller."));
+        var gyro = NexusWorkspaceUi.Section(page, "3 · Check Gyro Calibration");
+        gyro.Children.Add(NexusWorkspaceUi.Text("The resting capture includes gyro motion when the controller exposes it. Zero readings alone do not prove that gyro is available. To restart Nexus's supported continuous gyro calibration, keep it still and use the button below, then measure again."));
+        NexusWorkspaceUi.Button(gyro, "Reset Runtime Gyro Bias", () => { EnsureTarget(); if ((target.Device.FeatureSet & VidPidFeatureSet.NoGyroCalib) != 0) throw new InvalidOperationException("This device reports no gyro calibration support."); target.Device.ResetContinuousGyroCalibration(); captureText.Text = "Calibration reset requested. Keep still, wait a few seconds, then capture again. Support depends on the device."; });
+        var review = NexusWorkspaceUi.Section(page, "4 · Review and Save a Tuned Copy");
+        review.Children.Add(NexusWorkspaceUi.Text("Your original profile is preserved. The new copy uses radial deadzones. Review its remaining settings before assigning it to a controller."));
         copyName.Text = profile + " Tuned";
-        c.Children.Add(copyName);
+        review.Children.Add(copyName);
         // save is assigned here, after the capture lambda that uses it was created. That lambda
         // only runs on a click, after construction has finished.
         save = NexusWorkspaceUi.Button(NexusWorkspaceUi.Footer(this), "Review Tuned Profile…", Save, true);
@@ -95,19 +95,19 @@ internal sealed class NexusGuidedSetupWindow : Window
             preview.Text = "Controller disconnected or changed. Reopen setup after reconnecting.";
             return;
         }
-        int i = target.Slot;
-        if (!target.Device.TryCopyControllerReadings(App.rootHub.getDS4State(i), App.rootHub.getDS4StateTemp(i), raw, mapped))
+        int slot = target.Slot;
+        if (!target.Device.TryCopyControllerReadings(App.rootHub.getDS4State(slot), App.rootHub.getDS4StateTemp(slot), raw, mapped))
         {
             // With no readings copied, a capture still stops once input has been stale for 1500 ms.
             if (capturing && Environment.TickCount64 - lastFresh > 1500) { capturing = false; captureText.Text = "No fresh input received. Reconnect and repeat."; }
             return;
         }
-        var s = raw.State;
-        preview.Text = $"Left: raw {NexusHealthCapture.Offset(s.LX, s.LY):F1}% → preview {NexusSetupMeasurement.Preview(s.LX, s.LY, (int)left.Value):F1}% · deadzone {left.Value:0}\nRight: raw {NexusHealthCapture.Offset(s.RX, s.RY):F1}% → preview {NexusSetupMeasurement.Preview(s.RX, s.RY, (int)right.Value):F1}% · deadzone {right.Value:0}";
+        var state = raw.State;
+        preview.Text = $"Left: raw {NexusHealthCapture.Offset(state.LX, state.LY):F1}% → preview {NexusSetupMeasurement.Preview(state.LX, state.LY, (int)left.Value):F1}% · deadzone {left.Value:0}\nRight: raw {NexusHealthCapture.Offset(state.RX, state.RY):F1}% → preview {NexusSetupMeasurement.Preview(state.RX, state.RY, (int)right.Value):F1}% · deadzone {right.Value:0}";
         if (!capturing) return;
         // Missing motion data is passed as NaN rather than zero, so an absent gyro stays
         // distinguishable from a zero reading.
-        int before = measurement.Samples; var m = s.Motion; measurement.Add(s.PacketCounter, s.LX, s.LY, s.RX, s.RY, m?.angVelYaw ?? double.NaN, m?.angVelPitch ?? double.NaN, m?.angVelRoll ?? double.NaN);
+        int before = measurement.Samples; var motion = state.Motion; measurement.Add(state.PacketCounter, state.LX, state.LY, state.RX, state.RY, motion?.angVelYaw ?? double.NaN, motion?.angVelPitch ?? double.NaN, motion?.angVelRoll ?? double.NaN);
         if (measurement.Samples != before) lastFresh = Environment.TickCount64;
         // lastFresh moves only when Add raises Samples. After 1500 ms without that, the capture
         // stops and no recommendation is made.

@@ -54,34 +54,34 @@ public partial class NexusHealthWindow : Window
     }
     private void Tick(object sender, EventArgs e)
     {
-        var d = Current;
+        var current = Current;
         // A running capture is tied to the device instance and connection type seen at Begin. End
         // runs here, but the tick continues so the live readout still refreshes.
-        if (mode != 0 && (!ReferenceEquals(device, d) || device.IsRemoving || device.ConnectionType.ToString() != captureConnection))
+        if (mode != 0 && (!ReferenceEquals(device, current) || device.IsRemoving || device.ConnectionType.ToString() != captureConnection))
         {
             End("Capture interrupted by a connection change. Run it again after reconnecting.", false);
         }
-        deviceText.Text = d == null ? "No controller in this slot. Start Nexus, connect a controller and open this test from its Overview." : $"{d.DisplayName} · Controller {index + 1} · {d.ConnectionType} · physical readings";
+        deviceText.Text = current == null ? "No controller in this slot. Start Nexus, connect a controller and open this test from its Overview." : $"{current.DisplayName} · Controller {index + 1} · {current.ConnectionType} · physical readings";
         // Clearing healthDevice makes the next connected device start a new rate baseline.
-        if (d == null) { liveHealth.Text = "Disconnected · measurements unavailable."; healthDevice = null; return; }
+        if (current == null) { liveHealth.Text = "Disconnected · measurements unavailable."; healthDevice = null; return; }
         // Rates are computed over windows of at least 1000 ms, and the baseline resets whenever
         // the device instance changes. For example, 2500 → 3500 input reports over 1.25 s shows
         // 800.0 reports/s. An input counter that went backwards shows 0, and an output counter
         // that did shows "unavailable".
-        if (d is DualSenseDevice ds) { long now = Environment.TickCount64; if (!ReferenceEquals(healthDevice, d)) { healthDevice = d; healthStamp = now; previousInput = ds.NexusInputReports; previousOutput = ds.BluetoothAudioPacerCompletedWrites; rates = "Measuring…"; } if (now - healthStamp >= 1000) { double sec = (now - healthStamp) / 1000.0; long input = ds.NexusInputReports, output = ds.BluetoothAudioPacerCompletedWrites; rates = $"Input rate: {Math.Max(0, input - previousInput) / sec:F1} reports/s\nFeedback output rate: {(!ds.BluetoothAudioPacerActive || output < previousOutput ? "unavailable · BT audio pacer inactive or restarted" : $"{(output - previousOutput) / sec:F1} writes/s · BT writer completions")}"; previousInput=input;previousOutput=output;healthStamp=now; } var audio = App.rootHub.GetAudioHapticsStatus(index); liveHealth.Text = rates + $"\nLargest host feedback submission gap: {(ds.BluetoothAudioPacerActive ? $"{ds.BluetoothAudioPacerMaximumSubmissionGapMilliseconds:F2} ms · this pacer session" : "unavailable")}\nAudio underruns: {(audio.Active ? audio.Underruns + " grip packet starvation events · includes source pauses" : "unavailable · audio haptics inactive")}\nBluetooth signal strength: unavailable · no RSSI measurement exposed\n\n" + ds.NexusFeedbackOwnership + "\nAudio haptics: " + audio.Message; } else liveHealth.Text = "Live rate / feedback counters are not available for this controller. Input interval sampling remains available below.";
-        if (d.TryCopyControllerReadings(App.rootHub.getDS4State(index), App.rootHub.getDS4StateTemp(index), raw, mapped))
+        if (current is DualSenseDevice dualSense) { long now = Environment.TickCount64; if (!ReferenceEquals(healthDevice, current)) { healthDevice = current; healthStamp = now; previousInput = dualSense.NexusInputReports; previousOutput = dualSense.BluetoothAudioPacerCompletedWrites; rates = "Measuring…"; } if (now - healthStamp >= 1000) { double seconds = (now - healthStamp) / 1000.0; long input = dualSense.NexusInputReports, output = dualSense.BluetoothAudioPacerCompletedWrites; rates = $"Input rate: {Math.Max(0, input - previousInput) / seconds:F1} reports/s\nFeedback output rate: {(!dualSense.BluetoothAudioPacerActive || output < previousOutput ? "unavailable · BT audio pacer inactive or restarted" : $"{(output - previousOutput) / seconds:F1} writes/s · BT writer completions")}"; previousInput=input;previousOutput=output;healthStamp=now; } var audio = App.rootHub.GetAudioHapticsStatus(index); liveHealth.Text = rates + $"\nLargest host feedback submission gap: {(dualSense.BluetoothAudioPacerActive ? $"{dualSense.BluetoothAudioPacerMaximumSubmissionGapMilliseconds:F2} ms · this pacer session" : "unavailable")}\nAudio underruns: {(audio.Active ? audio.Underruns + " grip packet starvation events · includes source pauses" : "unavailable · audio haptics inactive")}\nBluetooth signal strength: unavailable · no RSSI measurement exposed\n\n" + dualSense.NexusFeedbackOwnership + "\nAudio haptics: " + audio.Message; } else liveHealth.Text = "Live rate / feedback counters are not available for this controller. Input interval sampling remains available below.";
+        if (current.TryCopyControllerReadings(App.rootHub.getDS4State(index), App.rootHub.getDS4StateTemp(index), raw, mapped))
         {
             // Raw axes 0–255 are scaled to the 130 px canvas and shifted by half the 8 px dot. A
             // centred 128 lands at 128 / 255 × 130 − 4 ≈ 61.3, matching the XAML start position of
             // 61.
-            var s = raw.State; Canvas.SetLeft(leftDot, s.LX / 255.0 * 130 - 4); Canvas.SetTop(leftDot, s.LY / 255.0 * 130 - 4); Canvas.SetLeft(rightDot, s.RX / 255.0 * 130 - 4); Canvas.SetTop(rightDot, s.RY / 255.0 * 130 - 4);
+            var state = raw.State; Canvas.SetLeft(leftDot, state.LX / 255.0 * 130 - 4); Canvas.SetTop(leftDot, state.LY / 255.0 * 130 - 4); Canvas.SetLeft(rightDot, state.RX / 255.0 * 130 - 4); Canvas.SetTop(rightDot, state.RY / 255.0 * 130 - 4);
             if (mode != 0)
             {
-                bool[] p = { s.Cross, s.Circle, s.Square, s.Triangle, s.DpadUp, s.DpadDown, s.DpadLeft, s.DpadRight, s.L1, s.R1, s.L3, s.R3, s.Share, s.Options, s.PS, s.TouchButton };
-                // Bit i is set for p[i], so the array order defines the mask layout. The 16
+                bool[] pressed = { state.Cross, state.Circle, state.Square, state.Triangle, state.DpadUp, state.DpadDown, state.DpadLeft, state.DpadRight, state.L1, state.R1, state.L3, state.R3, state.Share, state.Options, state.PS, state.TouchButton };
+                // Bit i is set for pressed[i], so the array order defines the mask layout. The 16
                 // controls fit in the low bits of the uint.
-                uint mask = 0; for (int i = 0; i < p.Length; i++) if (p[i]) mask |= 1u << i;
-                if (capture.Add(s.PacketCounter, s.LX, s.LY, s.RX, s.RY, s.L2, s.R2, mask, d.Latency)) freshTime.Restart();
+                uint mask = 0; for (int i = 0; i < pressed.Length; i++) if (pressed[i]) mask |= 1u << i;
+                if (capture.Add(state.PacketCounter, state.LX, state.LY, state.RX, state.RY, state.L2, state.R2, mask, current.Latency)) freshTime.Restart();
                 if (mode == 2) { buttonItems.ItemsSource = capture.ButtonLines.ToArray(); rangeResult.Text = RangeText(); }
                 timingResult.Text = TimingText();
             }
@@ -124,9 +124,9 @@ public partial class NexusHealthWindow : Window
     }
     private void Export_Click(object sender, RoutedEventArgs e)
     {
-        var d = new SaveFileDialog { Filter = "Text Report (*.txt)|*.txt", DefaultExt = ".txt", AddExtension = true, FileName = "Nexus-Controller-Test-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".txt" };
-        if (d.ShowDialog(this) != true) return;
-        try { File.WriteAllText(d.FileName, Report()); notice.Text = "Redacted report saved. Review it before sharing."; }
+        var dialog = new SaveFileDialog { Filter = "Text Report (*.txt)|*.txt", DefaultExt = ".txt", AddExtension = true, FileName = "Nexus-Controller-Test-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".txt" };
+        if (dialog.ShowDialog(this) != true) return;
+        try { File.WriteAllText(dialog.FileName, Report()); notice.Text = "Redacted report saved. Review it before sharing."; }
         catch (Exception ex) { notice.Text = "Report could not be saved: " + ex.Message; }
     }
 }

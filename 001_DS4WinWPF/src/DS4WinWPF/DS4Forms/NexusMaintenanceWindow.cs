@@ -29,7 +29,7 @@ internal sealed class NexusMaintenanceWindow : Window
         panel.Children.Add(new TextBlock { Text = "Backups contain your settings and profiles, including private paths. Keep them private. Resets and restores are queued for the next launch, before settings load. A backup is taken before queuing and again at startup after the final shutdown save.", TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 12, 0, 16) });
         Button("Create settings backup", () => status.Text = $"Backup created: {NexusMaintenance.Backup(Root)}", panel);
         // Creates the folder first so opening it works before any backup exists.
-        Button("Open backups", () => { var d = Path.Combine(Root, "Backups"); Directory.CreateDirectory(d); Util.StartProcessHelper(d); }, panel);
+        Button("Open backups", () => { var folder = Path.Combine(Root, "Backups"); Directory.CreateDirectory(folder); Util.StartProcessHelper(folder); }, panel);
         Button("Restore a backup…", () =>
         {
             var open = new OpenFileDialog { Filter = "Nexus backup (*.zip)|*.zip", CheckFileExists = true };

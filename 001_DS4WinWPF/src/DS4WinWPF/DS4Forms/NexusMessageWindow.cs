@@ -30,18 +30,18 @@ internal sealed class NexusMessageWindow : Window
         // The caption height matches the 48-pixel brand row, so dragging that row moves the
         // borderless window.
         WindowChrome.SetWindowChrome(this, new WindowChrome { CaptionHeight = 48, ResizeBorderThickness = new Thickness(6), GlassFrameThickness = new Thickness(0), UseAeroCaptionButtons = false });
-        var grid = new DockPanel { Margin = new Thickness(24, 0, 24, 20) };
+        var root = new DockPanel { Margin = new Thickness(24, 0, 24, 20) };
         var brand = new TextBlock { Text = "NEXUS  /  " + title.ToUpperInvariant(), Height = 48, VerticalAlignment = VerticalAlignment.Center, Padding = new Thickness(0, 15, 0, 0), FontWeight = FontWeights.SemiBold };
         // Docking order matters. The brand goes top, actions bottom, then status docks above the
         // actions. The message box, added last, fills the rest.
         DockPanel.SetDock(brand, Dock.Top);
-        grid.Children.Add(brand);
+        root.Children.Add(brand);
         var actions = new WrapPanel { HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 18, 0, 0) };
         DockPanel.SetDock(actions, Dock.Bottom);
-        grid.Children.Add(actions);
+        root.Children.Add(actions);
         var status = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 10, 0, 0) };
         DockPanel.SetDock(status, Dock.Bottom);
-        grid.Children.Add(status);
+        root.Children.Add(status);
         // The copied text includes the full window title, prefix included, followed by the
         // message.
         CreateActionButton("Copy details", () => { System.Windows.Clipboard.SetText(Title + "\n\n" + message); status.Text = "Details copied."; }, primary: false);
@@ -56,8 +56,8 @@ internal sealed class NexusMessageWindow : Window
             VerticalScrollBarVisibility = ScrollBarVisibility.Auto
         };
         text.SetResourceReference(ForegroundProperty, "ForegroundColor");
-        grid.Children.Add(text);
-        Content = grid;
+        root.Children.Add(text);
+        Content = root;
         Button CreateActionButton(string label, System.Action action, bool primary = false)
         {
             var button = new Button { Content = label, Margin = new Thickness(8, 0, 0, 6) };

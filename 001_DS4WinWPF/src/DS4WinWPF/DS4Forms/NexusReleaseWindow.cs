@@ -33,8 +33,8 @@ internal sealed class NexusReleaseWindow : Window
     {
         try
         {
-            return Microsoft.Win32.Registry.GetValue(@"HKEY_CURRENT_USER\Software\TelsaLix\Nexus", "InstallPath", null) is string p &&
-                string.Equals(Path.GetFullPath(p).TrimEnd(Path.DirectorySeparatorChar), Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase);
+            return Microsoft.Win32.Registry.GetValue(@"HKEY_CURRENT_USER\Software\TelsaLix\Nexus", "InstallPath", null) is string installPath &&
+                string.Equals(Path.GetFullPath(installPath).TrimEnd(Path.DirectorySeparatorChar), Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase);
         }
         catch { return true; }
     }
@@ -48,21 +48,21 @@ internal sealed class NexusReleaseWindow : Window
         status = NexusWorkspaceUi.Text("");
         backups = new ListBox { Height = 140 };
         installerManaged = InstallerManaged(AppContext.BaseDirectory);
-        var p = NexusWorkspaceUi.Setup(this, "Updates and Recovery", 880, 800);
-        p.Children.Add(NexusWorkspaceUi.Text("Installed: " + DS4Windows.NexusIdentity.DisplayVersion));
-        p.Children.Add(new NexusGithubUpdatePanel());
-        p.Children.Add(NexusWorkspaceUi.Text("Advanced Update Recovery", 18));
-        p.Children.Add(NexusWorkspaceUi.Text("Verified updates use a signed Nexus update package. The publisher key is embedded in the application; packages cannot supply their own trusted key. Signed in-place installation is separate from GitHub download verification."));
+        var page = NexusWorkspaceUi.Setup(this, "Updates and Recovery", 880, 800);
+        page.Children.Add(NexusWorkspaceUi.Text("Installed: " + DS4Windows.NexusIdentity.DisplayVersion));
+        page.Children.Add(new NexusGithubUpdatePanel());
+        page.Children.Add(NexusWorkspaceUi.Text("Advanced Update Recovery", 18));
+        page.Children.Add(NexusWorkspaceUi.Text("Verified updates use a signed Nexus update package. The publisher key is embedded in the application; packages cannot supply their own trusted key. Signed in-place installation is separate from GitHub download verification."));
         // The pin is the first 16 hex characters (8 bytes) of the SHA-256 of the UTF-8 key text.
         var pin = NexusWorkspaceUi.Text(string.IsNullOrWhiteSpace(key) ? "Signed in-place installation is not configured yet. Use GitHub Updates above to download a verified ZIP." : "Publisher key pin: " + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(key)))[..16]);
         pin.SetResourceReference(TextBlock.ForegroundProperty, "AccentColor");
-        p.Children.Add(pin);
-        if (installerManaged) p.Children.Add(NexusWorkspaceUi.Text("Windows Installer manages this copy. Use a newer signed Nexus MSI. In-place ZIP updates and application-file rollback are reserved for portable copies."));
+        page.Children.Add(pin);
+        if (installerManaged) page.Children.Add(NexusWorkspaceUi.Text("Windows Installer manages this copy. Use a newer signed Nexus MSI. In-place ZIP updates and application-file rollback are reserved for portable copies."));
         // With no key, verification cannot run, so the button starts disabled.
         var verify = new Button { Content = "Verify Signed Update Package…", Margin = new Thickness(0, 0, 8, 12), HorizontalAlignment = HorizontalAlignment.Left, IsEnabled = !string.IsNullOrWhiteSpace(key) };
         verify.SetResourceReference(StyleProperty, "BridgeSecondaryButtonStyle");
-        p.Children.Add(verify);
-        apply = NexusWorkspaceUi.Button(p, "Install Verified Update and Restart", () =>
+        page.Children.Add(verify);
+        apply = NexusWorkspaceUi.Button(page, "Install Verified Update and Restart", () =>
         {
             if (package is null) throw new InvalidOperationException("Verify a newer release first.");
             if (NexusDialog.Show(this, "Close games and other controller tools before updating. Nexus will close normally, verify the package again, back up managed application files and install the update. Your settings are stored separately. Continue?", "Install Update", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
@@ -94,25 +94,25 @@ internal sealed class NexusReleaseWindow : Window
             catch (Exception exception) { if (!closed) status.Text = exception.Message; }
             finally { if (!closed) verify.IsEnabled = true; }
         };
-        p.Children.Add(status);
-        p.Children.Add(NexusWorkspaceUi.Text("Previous Application Files", 18));
-        p.Children.Add(NexusWorkspaceUi.Text("Verified update transactions keep a managed-file snapshot beside the installation, in Nexus-Rollback. Rollback restores those files and leaves your separate settings/profile directory untouched. This cannot recover from every power-loss or disk failure; retain settings backups."));
-        p.Children.Add(backups);
-        NexusWorkspaceUi.Button(p, "Refresh Rollback Backups", RefreshBackups);
-        NexusWorkspaceUi.Button(p, "Restore Selected Application Backup", () =>
+        page.Children.Add(status);
+        page.Children.Add(NexusWorkspaceUi.Text("Previous Application Files", 18));
+        page.Children.Add(NexusWorkspaceUi.Text("Verified update transactions keep a managed-file snapshot beside the installation, in Nexus-Rollback. Rollback restores those files and leaves your separate settings/profile directory untouched. This cannot recover from every power-loss or disk failure; retain settings backups."));
+        page.Children.Add(backups);
+        NexusWorkspaceUi.Button(page, "Refresh Rollback Backups", RefreshBackups);
+        NexusWorkspaceUi.Button(page, "Restore Selected Application Backup", () =>
         {
             if (installerManaged) throw new InvalidOperationException("Use Windows Installer to manage this installed copy.");
             if (backups.SelectedItem is not Backup selected) throw new InvalidOperationException("Select a backup for this installation.");
             if (NexusDialog.Show(this, "Close Nexus and restore the selected application snapshot? Current profile/settings files are retained.", "Roll Back Application", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
             LaunchWorker("rollback", install, selected.Path);
         });
-        NexusWorkspaceUi.Button(p, "Open Latest Update Error", () =>
+        NexusWorkspaceUi.Button(page, "Open Latest Update Error", () =>
         {
             // Picks the newest report by last write time. If there are no reports, it throws.
             var latest = Directory.EnumerateFiles(Path.GetTempPath(), "Nexus-update-error-*.txt").OrderByDescending(File.GetLastWriteTimeUtc).FirstOrDefault() ?? throw new IOException("No update error report is available.");
             DS4Windows.Util.StartProcessHelper(latest);
         });
-        NexusWorkspaceUi.Button(p, "Controller Support Matrix", () => new NexusSupportMatrixWindow { Owner = this }.ShowDialog());
+        NexusWorkspaceUi.Button(page, "Controller Support Matrix", () => new NexusSupportMatrixWindow { Owner = this }.ShowDialog());
         // Read by the verify handler after its await.
         Closed += (_, _) => closed = true;
         RefreshBackups();
@@ -121,15 +121,15 @@ internal sealed class NexusReleaseWindow : Window
     {
         // Snapshots sit in Nexus-Rollback beside the install folder, not inside it.
         var root = Path.Combine(Path.GetDirectoryName(install)!, "Nexus-Rollback");
-        var items = Directory.Exists(root) ? Directory.EnumerateDirectories(root).Select(p =>
+        var items = Directory.Exists(root) ? Directory.EnumerateDirectories(root).Select(folder =>
         {
             try
             {
-                var state = System.Text.Json.JsonSerializer.Deserialize<DS4Windows.NexusRollbackState>(File.ReadAllText(Path.Combine(p, "rollback.json")));
+                var state = System.Text.Json.JsonSerializer.Deserialize<DS4Windows.NexusRollbackState>(File.ReadAllText(Path.Combine(folder, "rollback.json")));
                 // Folders with a missing or unreadable rollback.json, another install root, or
                 // state RolledBack are skipped.
                 return state is not null && string.Equals(state.InstallRoot, install, StringComparison.OrdinalIgnoreCase) && state.State != "RolledBack"
-                    ? new Backup(p, Path.GetFileName(p) + " · " + state.State) : null;
+                    ? new Backup(folder, Path.GetFileName(folder) + " · " + state.State) : null;
             }
             catch { return null; }
         }).Where(x => x is not null).Select(x => x!).OrderByDescending(x => x.Label).ToArray() : Array.Empty<Backup>();

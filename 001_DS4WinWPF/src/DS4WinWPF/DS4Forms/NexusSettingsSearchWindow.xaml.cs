@@ -40,21 +40,21 @@ public partial class NexusSettingsSearchWindow : Window
 
         // Zero scores are dropped, and ties are ordered by path, then title, so equal scores
         // always list in the same order.
-        var set = targets.Select(t => (t, Score: DS4Windows.NexusSettingsSearch.Score(t.Title, t.Path, t.Detail, query.Text)))
+        var matches = targets.Select(t => (Target: t, Score: DS4Windows.NexusSettingsSearch.Score(t.Title, t.Path, t.Detail, query.Text)))
             .Where(t => t.Score > 0)
             .OrderByDescending(t => t.Score)
-            .ThenBy(t => t.t.Path)
-            .ThenBy(t => t.t.Title)
+            .ThenBy(t => t.Target.Path)
+            .ThenBy(t => t.Target.Title)
             .ToArray();
         // The count below uses every match, but only the first 100 are listed.
-        results.ItemsSource = set.Take(100).Select(t => t.t).ToArray();
+        results.ItemsSource = matches.Take(100).Select(t => t.Target).ToArray();
         // The top match is preselected so Enter opens it at once.
-        results.SelectedIndex = set.Length is 0 ? -1 : 0;
-        resultCount.Text = set.Length is 0
+        results.SelectedIndex = matches.Length is 0 ? -1 : 0;
+        resultCount.Text = matches.Length is 0
             ? "No matching settings. Try fewer words or another name."
-            : set.Length > 100
-                ? $"{set.Length} matches · showing the first 100; type more to narrow the list."
-                : $"{set.Length} settings and help topics";
+            : matches.Length > 100
+                ? $"{matches.Length} matches · showing the first 100; type more to narrow the list."
+                : $"{matches.Length} settings and help topics";
         openButton.IsEnabled = results.SelectedItem is not null;
     }
 

@@ -24,16 +24,16 @@ internal sealed class NexusSupportMatrixWindow : Window
     };
     internal NexusSupportMatrixWindow()
     {
-        var p = NexusWorkspaceUi.Setup(this, "Controller Support Matrix", 940, 760); p.Children.Add(NexusWorkspaceUi.Text("Protocol support is separate from physical verification. This matrix describes code capabilities and remaining acceptance checks; it is not a claim that each device has been tested with this release."));
+        var page = NexusWorkspaceUi.Setup(this, "Controller Support Matrix", 940, 760); page.Children.Add(NexusWorkspaceUi.Text("Protocol support is separate from physical verification. This matrix describes code capabilities and remaining acceptance checks; it is not a claim that each device has been tested with this release."));
         // The first field is the heading, and the other three are shown one per line.
-        foreach (var row in Rows) { p.Children.Add(NexusWorkspaceUi.Text(row[0], 18)); p.Children.Add(NexusWorkspaceUi.Text(string.Join("\n", row.Skip(1)))); }
-        NexusWorkspaceUi.Button(p, "Save Support Matrix…", () =>
+        foreach (var row in Rows) { page.Children.Add(NexusWorkspaceUi.Text(row[0], 18)); page.Children.Add(NexusWorkspaceUi.Text(string.Join("\n", row.Skip(1)))); }
+        NexusWorkspaceUi.Button(page, "Save Support Matrix…", () =>
         {
-            var d = new SaveFileDialog { Filter = "CSV (*.csv)|*.csv", FileName = "Nexus-Controller-Support.csv" };
-            if (d.ShowDialog(this) != true) return;
+            var dialog = new SaveFileDialog { Filter = "CSV (*.csv)|*.csv", FileName = "Nexus-Controller-Support.csv" };
+            if (dialog.ShowDialog(this) != true) return;
             // The header is written unquoted, and every data field is quoted by Escape, so commas
             // inside fields stay in one column.
-            File.WriteAllLines(d.FileName, new[] { "Controller,Connection,Capability,Verification" }.Concat(Rows.Select(row => string.Join(",", row.Select(Escape)))));
+            File.WriteAllLines(dialog.FileName, new[] { "Controller,Connection,Capability,Verification" }.Concat(Rows.Select(row => string.Join(",", row.Select(Escape)))));
         });
     }
     /// <summary>

@@ -103,7 +103,7 @@ namespace DS4WinWPF.DS4Forms
 
         internal static WrapPanel Footer(Window window)
         {
-            WrapPanel close = new()
+            WrapPanel actions = new()
             {
                 HorizontalAlignment =
                     System.Windows.HorizontalAlignment.Right,
@@ -112,7 +112,7 @@ namespace DS4WinWPF.DS4Forms
             Border line = new()
             {
                 BorderThickness = new Thickness(0, 1, 0, 0),
-                Child = close
+                Child = actions
             };
             line.SetResourceReference(Border.BorderBrushProperty,
                 "BorderColor");
@@ -122,7 +122,7 @@ namespace DS4WinWPF.DS4Forms
             DockPanel root = (DockPanel)window.Content;
             DockPanel.SetDock(line, Dock.Bottom);
             root.Children.Insert(1, line);
-            return close;
+            return actions;
         }
 
         internal static Button Button(Panel panel, string text,
