@@ -35,11 +35,11 @@ internal static class NexusReleaseTrust
     {
         get
         {
-            using var s = Assembly.GetExecutingAssembly()
+            using var stream = Assembly.GetExecutingAssembly()
                 .GetManifestResourceStream("Nexus.ReleasePublicKey");
-            if (s is null) return "";
-            using var r = new StreamReader(s);
-            return r.ReadToEnd();
+            if (stream is null) return "";
+            using var reader = new StreamReader(stream);
+            return reader.ReadToEnd();
         }
     }
 }

@@ -6,7 +6,7 @@ internal static class NexusReleaseTools
 {
     internal const string Product = "DS4Windows Nexus";
     const long MaximumBytes = 1024L * 1024 * 1024;
-    internal static string Hash(string path){using FileStream s=File.OpenRead(path);return Convert.ToHexString(SHA256.HashData(s));}
+    internal static string Hash(string path){using FileStream stream=File.OpenRead(path);return Convert.ToHexString(SHA256.HashData(stream));}
     internal static void SafePath(string relative)
     {
         if (string.IsNullOrWhiteSpace(relative) || relative.Contains('\\') || relative.StartsWith('/') || relative.Length > 220) throw new InvalidDataException("Invalid package path.");

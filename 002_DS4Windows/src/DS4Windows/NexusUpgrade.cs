@@ -9,7 +9,7 @@ namespace DS4Windows;
 /// Reads the embedded public key on each access. Pack, verify and apply all check signatures
 /// against it.
 /// </summary>
-internal static class NexusReleaseTrust{internal static string PublicKey{get{using var s=Assembly.GetExecutingAssembly().GetManifestResourceStream("Nexus.ReleasePublicKey");if(s==null)return "";using var r=new StreamReader(s);return r.ReadToEnd();}}}
+internal static class NexusReleaseTrust{internal static string PublicKey{get{using var stream=Assembly.GetExecutingAssembly().GetManifestResourceStream("Nexus.ReleasePublicKey");if(stream==null)return "";using var reader=new StreamReader(stream);return reader.ReadToEnd();}}}
 /// <summary>
 /// Path is relative to the release root and uses forward slashes, as pack writes it.
 /// </summary>
