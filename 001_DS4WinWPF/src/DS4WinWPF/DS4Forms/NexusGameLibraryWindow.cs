@@ -36,8 +36,9 @@ internal sealed class NexusGameLibraryWindow : Window
     private readonly Image artwork = new() { Height = 120, HorizontalAlignment = System.Windows.HorizontalAlignment.Left, Margin = new(0, 8, 0, 8) };
     private readonly TextBlock applied = new() { TextWrapping = TextWrapping.Wrap, Margin = new(0, 10, 0, 10) };
     private List<Game> inventory = [];
-    // User actions advance both counters.  Explicit executable browsing therefore
-    // invalidates any rapid game-selection probe that is still running.
+    // Refresh and Close advance both counters, Browse only selectionGeneration. Explicit
+    // executable browsing therefore invalidates any rapid game-selection probe that is still
+    // running, and leaves a running game scan alone.
     private int discoveryGeneration, selectionGeneration;
     private bool closed;
     private readonly System.Windows.Threading.DispatcherTimer liveTimer = new()
