@@ -50,7 +50,7 @@ namespace DS4Windows
         {
             name = ValidateName(name);
             // -1 means all controllers; 0–7 select one slot.
-            if (controller is < (-1) or > 7) throw new ArgumentOutOfRangeException(nameof(controller));
+            if (controller is < (-1) or >= ControlService.CURRENT_DS4_CONTROLLER_LIMIT) throw new ArgumentOutOfRangeException(nameof(controller));
             if (!Path.IsPathFullyQualified(executable) || !File.Exists(executable) || !string.Equals(Path.GetExtension(executable), ".exe", StringComparison.OrdinalIgnoreCase))
                 throw new ArgumentException("Select the game's installed .exe file, rather than a shortcut or launcher URL.");
             if (profile.Root?.Name != "DS4Windows") throw new InvalidDataException("The base profile is not a DS4Windows profile.");
@@ -69,7 +69,7 @@ namespace DS4Windows
             if (controller == -1) rule.Add(new XAttribute("applyToAllControllers", true));
             // Controller 2 fills Controller3. With -1 the name goes to Controller1 and the flag
             // extends it to all.
-            for (int i = 0; i < 8; i++) rule.Add(new XElement("Controller" + (i + 1), i == Math.Max(0, controller) ? name : "(none)"));
+            for (int i = 0; i < ControlService.CURRENT_DS4_CONTROLLER_LIMIT; i++) rule.Add(new XElement("Controller" + (i + 1), i == Math.Max(0, controller) ? name : "(none)"));
             rule.Add(new XElement("TurnOff", false)); rules.Root.Add(rule);
             string tempRules = rulesPath + "." + Guid.NewGuid().ToString("N") + ".tmp";
             bool wroteProfile = false;
